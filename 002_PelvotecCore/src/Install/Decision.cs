@@ -1,0 +1,24 @@
+namespace Pelvotec.Core.Install;
+
+/// <summary>
+/// What a setup run is asked to do; Refuse is a mode of its own.
+/// </summary>
+public enum SetupMode
+{
+    Install,
+    Update,
+    Uninstall,
+    Refuse,
+}
+
+/// <summary>
+/// Removed is the only outcome where uninstall completed.
+/// </summary>
+public enum UninstallOutcome
+{
+    Removed,
+    AnotherSetupRunning,
+    StillRunning,
+    LinkOnTheWay,
+    FolderNotRemoved,
+}
