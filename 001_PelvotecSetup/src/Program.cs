@@ -18,7 +18,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         var mode = SetupCommand.ModeFor(args);
-        var restarting = mode is SetupMode.Restart;
+        var restarting = mode is SetupMode.Update;
         // Separate from the mode. In restart mode it decides whether the app is started again
         // afterwards, and the start below needs both.
         var restart = SetupCommand.RestartsApp(args);
@@ -63,7 +63,7 @@ internal static class Program
 
         // Checked only after restart mode, so arguments that pick the restart never reach this
         // test.
-        if (mode is SetupMode.Invalid) return 1;
+        if (mode is SetupMode.Refuse) return 1;
         if (mode is SetupMode.Uninstall) return Uninstall(identity, setupLock) ? 0 : 1;
 
         // Records where the downloaded file came from, before anything else is written.
@@ -78,7 +78,7 @@ internal static class Program
         Directory.CreateDirectory(root);
 
         var turn = UpdateModeWait.TakeSetupLock(false, setupLock.TryTake);
-        if (turn is SetupTurn.YourTurn)
+        if (turn is SetupTurn.Run)
         {
             try
             {
@@ -99,7 +99,7 @@ internal static class Program
                 // Runs even after a failed update, starting whatever copy is on disk. StartApp
                 // does nothing when the exe is missing.
                 StartApp(installer, log);
-                return report.Outcome is UpdateOutcome.Updated or UpdateOutcome.UpToDate ? 0 : 1;
+                return report.Outcome is UpdateOutcome.Installed or UpdateOutcome.UpToDate ? 0 : 1;
             }
             finally
             {
@@ -199,7 +199,7 @@ internal static class Program
         if (report.LeftoverFile is { } file && report.LeftoverFolder is { } folder)
             CleanUpAfterExit(file, folder);
 
-        return report.Outcome is UninstallOutcome.Completed;
+        return report.Outcome is UninstallOutcome.Removed;
     }
 
     // Kills copies of the named program that run from inside the install folder, for up to three

@@ -10,15 +10,3 @@ public enum SetupMode
     Uninstall,
     Refuse,
 }
-
-/// <summary>
-/// Removed is the only outcome where uninstall completed.
-/// </summary>
-public enum UninstallOutcome
-{
-    Removed,
-    AnotherSetupRunning,
-    StillRunning,
-    LinkOnTheWay,
-    FolderNotRemoved,
-}

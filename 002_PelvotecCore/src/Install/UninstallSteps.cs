@@ -97,7 +97,7 @@ public static class Uninstaller
         // and the finally below is never reached, so a lock this run does not hold is never
         // released.
         if (Pelvotec.Core.Updates.UpdateModeWait.TakeSetupLock(true,
-                steps.TryTakeSetupLock) != LocalInstall.LockStep.Got)
+                steps.TryTakeSetupLock) != Pelvotec.Core.Updates.SetupTurn.Run)
         {
             steps.Log("another setup is still running; nothing removed");
             return new UninstallReport(UninstallOutcome.AnotherSetupRunning);

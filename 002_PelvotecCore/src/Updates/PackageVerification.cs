@@ -8,5 +8,5 @@ public enum UpdateDecision { Install, UpToDate, RefusedWrongApp, RefusedDowngrad
 public enum UpdateOutcome
 {
     Installed, UpToDate, FeedUnreachable, FeedRefused, ReleaseRefused,
-    DownloadFailed, PackageRefused, InstallFailed, Ready
+    DownloadFailed, PackageRefused, InstallFailed, Ready, Failed
 }

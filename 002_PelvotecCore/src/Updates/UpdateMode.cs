@@ -39,7 +39,7 @@ public static class UpdateMode
                     // so nothing is changed here - but the app must still open.
                     steps.Log("another setup is still running; starting the app without updating");
                 else
-                    effective = steps.Update().Outcome is UpdateOutcome.Updated or UpdateOutcome.UpToDate;
+                    effective = steps.Update().Outcome is UpdateOutcome.Installed or UpdateOutcome.UpToDate;
             }
             finally
             {

@@ -90,7 +90,7 @@ public sealed class UpdateRunner
                 decision.ToString(), release.Version);
         }
 
-        if (decision != UpdateDecision.Offer)
+        if (decision != UpdateDecision.Install)
         {
             TryDeleteFile(download);
             return new UpdateReport(UpdateOutcome.ReleaseRefused,
