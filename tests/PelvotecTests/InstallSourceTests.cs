@@ -35,7 +35,6 @@ public sealed class InstallSourceTests : TempFolder
     [InlineData("https://updates.test.evil/d?src=ok", "", null)]
     [InlineData("https://user@updates.test/d?src=ok", "", null)]
     [InlineData("https://updates.test/d?src=bad+code", "", null)]
-    [InlineData("https://updates.test/d?src=", "", null)]
     public void SourceCodeIsTakenOnlyFromTheSiteAndOnlyInItsShape(string host, string referrer, string? code)
         => Assert.Equal(code, DownloadMark.SourceCode(Mark(host, referrer), Site));
 

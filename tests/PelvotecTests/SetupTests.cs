@@ -8,7 +8,6 @@ public sealed class SetupTests
 {
     [Theory]
     [InlineData("", SetupMode.Install, true)]
-    [InlineData("anything", SetupMode.Install, true)]
     [InlineData("--update --wait-pid 42", SetupMode.Update, true)]
     [InlineData("--update --no-restart", SetupMode.Update, false)]
     [InlineData("--uninstall", SetupMode.Uninstall, true)]

@@ -45,7 +45,6 @@ public sealed class AppInstaller
         KeptSetupProblem = null;
         FolderRemoval.Delete(Staging);
 
-        package.File.Position = 0;
         using var zip = new ZipArchive(package.File, ZipArchiveMode.Read, leaveOpen: true);
         var error = Stage(zip, out var setup);
         if (error is null && !File.Exists(Path.Combine(Staging, "Pelvotec.exe"))) error = InstallError.MissingApp;
