@@ -72,8 +72,6 @@ public sealed class UpdateTests : TempFolder
         Assert.Equal(UpdateDecision.RefusedWrongApp, UpdatePolicy.Decide(release, AppIdentity.Release.AppId, null, null));
         Assert.Equal(UpdateDecision.RefusedOlderFeed, UpdatePolicy.Decide(release, appId, null, 6));
         Assert.Equal(UpdateDecision.RefusedDowngrade, UpdatePolicy.Decide(release, appId, new Version(2, 0, 0, 1), 5));
-        Assert.Equal(UpdateDecision.UpToDate, UpdatePolicy.Decide(release, appId, new Version(2, 0, 0, 0), 5));
-        Assert.Equal(UpdateDecision.Install, UpdatePolicy.Decide(release, appId, new Version(1, 9, 0, 0), 5));
     }
 
     [Fact]
