@@ -29,7 +29,7 @@ quiet dotnet build "$root/stubs/UpdateServer" --artifacts-path "$build"
 quiet dotnet build "$root/stubs/App" --artifacts-path "$build" -p:PelvotecAppId=$app_id
 server="$build/bin/UpdateServer/debug/UpdateServer"
 "$server" --state "$state" --keyOnly true
-quiet dotnet build "$root/001_PelvotecSetup" --artifacts-path "$build" \
+quiet dotnet build "$root/Pelvotec.Setup" --artifacts-path "$build" \
     -p:PelvotecAppId=$app_id -p:PelvotecUpdatePublicKey="$(cat "$state/update-public-key.txt")" \
     -p:PelvotecFeedUrl="https://localhost:$port/feed"
 setup="$build/bin/PelvotecSetup/debug/PelvotecSetup"

@@ -64,7 +64,7 @@ public sealed class SetupTests
         // The setup project is built beside the tests without the three values.
         var tests = AppContext.BaseDirectory;
         var configuration = new DirectoryInfo(tests).Parent!.Name;
-        var setup = Path.GetFullPath(Path.Combine(tests, "../../../../../001_PelvotecSetup/bin", configuration, "net10.0/PelvotecSetup.dll"));
+        var setup = Path.GetFullPath(Path.Combine(tests, "../../../../../Pelvotec.Setup/bin", configuration, "net10.0/PelvotecSetup.dll"));
         using var run = Process.Start(new ProcessStartInfo("dotnet", ["exec", setup]) { RedirectStandardOutput = true })!;
         run.WaitForExit();
         Assert.Equal(3, run.ExitCode);
