@@ -1,8 +1,6 @@
 namespace Pelvotec.Setup;
 
 // One install, update, or uninstall at a time per installed copy.
-using Pelvotec.Core;
-
 internal sealed class SetupLock : IDisposable
 {
     private readonly string _name;

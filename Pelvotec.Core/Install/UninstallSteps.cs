@@ -1,4 +1,3 @@
-using System;
 using Pelvotec.Core.Settings;
 
 namespace Pelvotec.Core.Install;

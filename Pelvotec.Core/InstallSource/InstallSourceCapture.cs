@@ -2,9 +2,6 @@ using Pelvotec.Core.Storage;
 
 namespace Pelvotec.Core.InstallSource;
 
-using Pelvotec.Core.Install;
-using Pelvotec.Core.Referrals;
-
 /// <summary>
 /// Reads the mark for one install attempt, once.
 /// </summary>

@@ -15,7 +15,6 @@ public sealed class PendingInstallSource
     private static readonly UTF8Encoding Strict = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
     private readonly ILocalFile _file;
-    private readonly Lock _gate = new();
 
     public PendingInstallSource(ILocalFile file)
     {

@@ -1,7 +1,6 @@
 using Pelvotec.Core;
 using Pelvotec.Core.Install;
 using Pelvotec.Core.Referrals;
-using Pelvotec.Core.Storage;
 
 namespace Pelvotec.Tests;
 
