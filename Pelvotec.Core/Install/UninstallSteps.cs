@@ -1,4 +1,6 @@
+using Pelvotec.Core.Referrals;
 using Pelvotec.Core.Settings;
+using Pelvotec.Core.Updates;
 
 namespace Pelvotec.Core.Install;
 
@@ -95,8 +97,8 @@ public static class Uninstaller
         // Only a lock actually taken counts; any other answer returns before anything is stopped,
         // and the finally below is never reached, so a lock this run does not hold is never
         // released.
-        if (Pelvotec.Core.Updates.UpdateModeWait.TakeSetupLock(true,
-                steps.TryTakeSetupLock) != Pelvotec.Core.Updates.SetupTurn.Run)
+        if (UpdateModeWait.TakeSetupLock(true,
+                steps.TryTakeSetupLock) != SetupTurn.Run)
         {
             steps.Log("another setup is still running; nothing removed");
             return new UninstallReport(UninstallOutcome.AnotherSetupRunning);
@@ -141,7 +143,7 @@ public static class Uninstaller
             // still run.
             Try(steps, "launch at login", () => RemoveStartupEntry(plan, steps.Registry));
             Try(steps, "link scheme", () =>
-                Pelvotec.Core.Referrals.LinkScheme.Unregister(
+                LinkScheme.Unregister(
                     steps.Registry, plan.Identity, plan.InstallRoot));
             Try(steps, "apps entry", () =>
             {
@@ -363,7 +365,7 @@ public static class Uninstaller
         string? value = registry.ReadString(@"Software\Microsoft\Windows\CurrentVersion\Run", name);
         // Only an entry that opens the app under this install folder is removed; one pointing
         // elsewhere belongs to another install.
-        if (value is null || !Pelvotec.Core.Referrals.LinkScheme.OpensAppUnder(value, plan.InstallRoot))
+        if (value is null || !LinkScheme.OpensAppUnder(value, plan.InstallRoot))
         {
             return false;
         }
