@@ -121,18 +121,18 @@ public static class Uninstaller
             // install folder exactly as it was.
             if (LinkFound(plan, steps)) return new UninstallReport(UninstallOutcome.LinkOnTheWay);
 
-            (string? removed, string? cleared) = MoveRunningSetupOut(plan, steps);
+            (string? moved, string? kept) = MoveRunningSetupOut(plan, steps);
 
             // LinkOnTheWay from inside the loop can come after an earlier folder went; the moved
             // file is not put back then, because the folder it belongs in may already be gone.
-            switch (RemoveFolders(plan, cleared, steps))
+            switch (RemoveFolders(plan, kept, steps))
             {
                 case UninstallOutcome.LinkOnTheWay:
                     return new UninstallReport(UninstallOutcome.LinkOnTheWay);
                 case UninstallOutcome.FolderNotRemoved:
                     // Only a failed folder puts the file back, so the next run finds the setup at
                     // KeptSetup and starts from the top.
-                    PutBack(plan, removed, steps);
+                    PutBack(plan, moved, steps);
                     return new UninstallReport(UninstallOutcome.FolderNotRemoved);
             }
 
@@ -155,12 +155,12 @@ public static class Uninstaller
 
             // What is left is the uninstaller's own file and the folder that
             // holds it.
-            return removed is not null
-                ? new UninstallReport(UninstallOutcome.Removed, removed,
-                    Path.GetDirectoryName(removed))
-                : cleared is null
+            return moved is not null
+                ? new UninstallReport(UninstallOutcome.Removed, moved,
+                    Path.GetDirectoryName(moved))
+                : kept is null
                     ? new UninstallReport(UninstallOutcome.Removed)
-                    : new UninstallReport(UninstallOutcome.Removed, cleared, plan.InstallRoot);
+                    : new UninstallReport(UninstallOutcome.Removed, kept, plan.InstallRoot);
         }
         finally
         {
@@ -191,7 +191,7 @@ public static class Uninstaller
     /// The file's new place when it was moved; otherwise the file as it stays
     /// in the install folder, for the removal to leave alone.
     /// </returns>
-    private static (string? Removed, string? Cleared) MoveRunningSetupOut(
+    private static (string? Moved, string? Kept) MoveRunningSetupOut(
         UninstallPlan plan, UninstallSteps steps)
     {
         // A file outside the install folder is never deleted by the removal, so it needs no
