@@ -4,7 +4,7 @@ namespace Pelvotec.Core.Updates;
 
 public static class UpdateFeed
 {
-    const int MaxLength = 64 * 1024;
+    internal const int MaxLength = 64 * 1024;
     const long MaxPackageSize = 1L << 30;
 
     /// <summary>

@@ -54,7 +54,7 @@ public sealed class UpdateRunner
             // The feed is capped at 65536 bytes; anything longer fails as InvalidDataException and
             // counts as unreachable.
             feed = await GetLimitedAsync(
-                    feedUrl, 65536, cancel)
+                    feedUrl, UpdateFeed.MaxLength, cancel)
                 .ConfigureAwait(false);
         }
         catch (Exception e)
