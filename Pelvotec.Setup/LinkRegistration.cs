@@ -5,7 +5,7 @@ using Pelvotec.Core.Updates;
 namespace Pelvotec.Setup;
 
 /// <summary>
-/// Setup's share of the invite protocol: the one write that lets a shattered link find the app. The channel's other write,
+/// Setup's share of the invite protocol: the one write that lets a shared link find the app. The channel's other write,
 /// the referring handle, belongs to the app, written where the handle is read.
 /// </summary>
 internal static class LinkRegistration {
