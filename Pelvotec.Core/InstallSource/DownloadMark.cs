@@ -17,7 +17,7 @@ public static class DownloadMark
     /// The stream's raw bytes, or null when there is no such stream, it can't be read, or it is
     /// larger than MaxBytes.
     /// </summary>
-    public static byte[]? ReadFor(string exePath)
+    public static byte[]? ReadFor(string? exePath)
     {
         if (string.IsNullOrEmpty(exePath))
         {

@@ -76,7 +76,7 @@ public static class LinkScheme
         if (registry == null)
             throw new ArgumentNullException(nameof(registry));
         ArgumentException.ThrowIfNullOrEmpty(installRoot);
-        string owner = registry.ReadDefault(CommandKeyPath(identity));
+        string? owner = registry.ReadDefault(CommandKeyPath(identity));
         // A missing command, or one opening an executable elsewhere, leaves the scheme untouched.
         if (owner == null || !OpensAppUnder(owner, installRoot))
             return false;

@@ -68,7 +68,7 @@ public sealed class UpdateRunner
         }
 
         FeedResult parsed = UpdateFeed.Parse(feed, key);
-        SignedRelease release = parsed.Release;
+        SignedRelease? release = parsed.Release;
         if (release == null)
             return new UpdateReport(UpdateOutcome.FeedRefused,
                 $"{parsed.Error} {parsed.Field}".Trim());
@@ -103,7 +103,7 @@ public sealed class UpdateRunner
         {
             // A download left by an earlier pass is verified again against this release before
             // reuse; any mismatch means a fresh download.
-            VerifiedPackage package = TryReuse(download, release);
+            VerifiedPackage? package = TryReuse(download, release);
             if (package == null)
             {
                 try
@@ -159,7 +159,7 @@ public sealed class UpdateRunner
             // The sequence is recorded only after a successful install, so a failed install is
             // offered again next time.
             WriteLastSequence(release.Sequence);
-            string kept = installer.KeptSetupProblem;
+            string? kept = installer.KeptSetupProblem;
             string detail = kept != null
                 ? "kept installer not replaced (" + kept + ")" : "";
             return new UpdateReport(UpdateOutcome.Installed, detail,
@@ -175,7 +175,7 @@ public sealed class UpdateRunner
     /// <summary>
     /// Null means no usable file; read errors are treated the same as a missing file.
     /// </summary>
-    VerifiedPackage TryReuse(string path, SignedRelease release)
+    VerifiedPackage? TryReuse(string path, SignedRelease release)
     {
         if (!File.Exists(path)) return null;
         try
